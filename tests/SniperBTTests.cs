@@ -98,6 +98,7 @@ namespace SniperBT.Tests
 
         [Theory]
         [InlineData(Weapon.SniperRifle_M40A1, false, false, true)]
+        [InlineData(Weapon.SniperRifle_Basic, false, false, true)]
         [InlineData(Weapon.Episodic_15, false, false, true)]
         [InlineData(Weapon.Pistol, false, false, false)]
         [InlineData(Weapon.SniperRifle_M40A1, true, false, false)]
