@@ -99,13 +99,13 @@ namespace SniperBT
                                 bulletCam.Activate();
                                 // This loop blocks the tick. Each step moves the camera 2.2 units
                                 // further ahead of the player and waits 1 ms, stopping once the
-                                // camera is within 6 units of the target.
+                                // camera is within 6 units of the target or as far ahead as it.
                                 do
                                 {
                                     gofoward += 2.2f;
                                     bulletCam.Position = Player.Character.GetOffsetPosition(new Vector3(0.0f, gofoward, 0.4f));
                                     Wait(1); //0.001 Sec = 1 ms
-                                } while (bulletCam.Position.DistanceTo(sniperTarget.Position) > 6);
+                                } while (bulletCam.Position.DistanceTo(sniperTarget.Position) > 6 && gofoward < Player.Character.Position.DistanceTo(sniperTarget.Position));
                                 bulletCam.Deactivate();
                             }
                         }
@@ -140,7 +140,10 @@ namespace SniperBT
                 // decrement follows. Starting at 1.0 and dropping 0.04 per tick, time falls below
                 // 0.15 after 22 ticks (1.0 - 22 * 0.04 = 0.12).
                 Game.TimeScale = time;
-                time -= .04f;
+                if (!timefreze || goup)
+                {
+                    time -= .04f;
+                }
                 if(zoom_enable)
                 {
                     zoom_factor += .005f;
@@ -166,7 +169,7 @@ namespace SniperBT
                         goup = true;
                         if (goup)
                         {
-                            // The 0.04 decrement above still runs every tick, so time rises by a
+                            // The 0.04 decrement above runs again each tick, so time rises by a
                             // net 0.04 per tick. From 0.12 it passes 1 after about 22 ticks.
                             time +=.08f;
                             if (zoom_enable)

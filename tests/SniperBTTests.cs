@@ -45,6 +45,7 @@ namespace SniperBT.Tests
                 if (Camera.Active != null && Camera.Active.FOV == 25)
                 {
                     flight.Add(Camera.Active.Position);
+                    Assert.True(flight.Count < 99);
                 }
             };
             return script;
@@ -92,7 +93,7 @@ namespace SniperBT.Tests
 
             Assert.Equal(2, Cycle(script, Keys.X).Count);
             Assert.Empty(Function.Calls);
-            Assert.Equal(101, Cycle(script, Keys.K).Count);
+            Assert.Equal(72, Cycle(script, Keys.K).Count);
             Assert.Equal(1.105f, (float)Args("SET_SNIPER_ZOOM_FACTOR")[0], 3);
         }
 
@@ -114,16 +115,16 @@ namespace SniperBT.Tests
         }
 
         [Fact]
-        public void SlowMotionCycle_FallsBelowZeroHoldsClimbsAndResets()
+        public void SlowMotionCycle_FallsHoldsClimbsAndResets()
         {
             SniperBT script = Start();
 
             List<float> scales = Cycle(script, Keys.X);
 
             Assert.Equal(.96f, scales[1], 3);
-            Assert.Equal(-1f, scales.Min(), 3);
-            Assert.Equal(50, scales.IndexOf(scales.Min()));
-            Assert.Equal(101, scales.Count);
+            Assert.Equal(.12f, scales.Min(), 3);
+            Assert.Equal(.12f, scales[50], 3);
+            Assert.Equal(72, scales.Count);
             List<object> zoom = Args("SET_SNIPER_ZOOM_FACTOR");
             Assert.True((float)zoom.Max() > 1.3f);
             Assert.Equal(1.1f, zoom.Last());
@@ -132,7 +133,7 @@ namespace SniperBT.Tests
             Assert.True(HeartbeatPlayed(script));
             Tick(script);
             Assert.Equal(1f, Game.TimeScale);
-            Assert.Equal(101, Cycle(script, Keys.X).Count);
+            Assert.Equal(72, Cycle(script, Keys.X).Count);
         }
 
         [Fact]
@@ -166,9 +167,10 @@ namespace SniperBT.Tests
             for (int shot = 0; shot < 2; shot++)
             {
                 flight.Clear();
+                script.Player.TargetedPed.Position = new Vector3(10 * shot, 60, 0);
                 Tick(script, true);
 
-                Assert.Equal(25, flight.Count);
+                Assert.Equal(25 + 3 * shot, flight.Count);
                 for (int step = 0; step < flight.Count; step++)
                 {
                     Assert.Equal(new Vector3(0, 3.2f + 2.2f * step, .4f).ToString(), flight[step].ToString());
@@ -200,7 +202,7 @@ namespace SniperBT.Tests
             Assert.Null(Camera.Active);
             Assert.Empty(flight);
 
-            Assert.Equal(100, Cycle(script, Keys.X).Count);
+            Assert.Equal(71, Cycle(script, Keys.X).Count);
             Assert.Empty(Args("SET_SNIPER_ZOOM_FACTOR"));
             Assert.DoesNotContain(0, Args("DISPLAY_HUD"));
             Assert.False(HeartbeatPlayed(script));
