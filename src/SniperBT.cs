@@ -147,7 +147,7 @@ namespace SniperBT
                 if(zoom_enable)
                 {
                     zoom_factor += .005f;
-                    Function.Call("SET_SNIPER_ZOOM_FACTOR", (float)zoom_factor);
+                    Function.Call("SET_SNIPER_ZOOM_FACTOR", zoom_factor);
                 }
                 Wait(10);
                 if (time < .15f) 
@@ -205,7 +205,7 @@ namespace SniperBT
                             if (zoom_enable)
                             {
                                 zoom_factor = 1.1f;
-                                Function.Call("SET_SNIPER_ZOOM_FACTOR", (float)zoom_factor);
+                                Function.Call("SET_SNIPER_ZOOM_FACTOR", zoom_factor);
                             }
                         }
                     }
