@@ -41,7 +41,7 @@ namespace SniperBT
             zoom_enable = Settings.GetValueBool("MOREZOOM_IN_SCOPE", "SETTINGS", true);
             bulletCam_enable = Settings.GetValueBool("BULLET-CAM", "SETTINGS", true);
             game_key = Settings.GetValueKey("ACTIVACTION_KEY", "SETTINGS", Keys.T);
-            Tick += new EventHandler(E_pressed);
+            Tick += new EventHandler(SlowMotion);
             Tick += new EventHandler(SniperCam);
             BindKey(Settings.GetValueKey("ACTIVACTION_KEY", "SETTINGS", Keys.X), new KeyPressDelegate(BulletTimeON));
         }
@@ -121,7 +121,7 @@ namespace SniperBT
             }
         }
 
-        private void E_pressed(object sender, EventArgs e)
+        private void SlowMotion(object sender, EventArgs e)
         {
             if (slowly)
             {
